@@ -1,0 +1,24 @@
+using InjenicoTSM.Core.Plugin;
+using InjenicoTSM.Core.Utils;
+
+namespace Resto.Front.Api.InjenicoTSM
+{
+    sealed class InjenicoTSMPlugin : IFrontPlugin
+    {
+        void IPlugin.Install()
+        {
+            PluginContext.Log.Info("Start Plugin.");
+
+            PluginSettings.Initialize();
+
+            if (!PluginSettings.PluginEnabled)
+            {
+                PluginContext.Log.Info("Disable Plugin.");
+                return;
+            }
+
+            XmlSetting.Settings init = new XmlSetting.Settings();
+            new CoreInjenicoTSMPlugin().Init(init);
+        }
+    }
+}

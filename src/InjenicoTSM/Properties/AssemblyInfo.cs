@@ -1,0 +1,7 @@
+using System;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+[assembly: AssemblyTitle("InjenicoTSM")]
+[assembly: CLSCompliant(false)]
+[assembly: InternalsVisibleTo("SetupInjenicoTSM")]
