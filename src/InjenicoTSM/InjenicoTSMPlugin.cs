@@ -5,6 +5,9 @@ namespace Resto.Front.Api.InjenicoTSM
 {
     sealed class InjenicoTSMPlugin : IFrontPlugin
     {
+        public static bool buttonstate;
+        public static System.Guid buttonid;
+
         void IPlugin.Install()
         {
             PluginContext.Log.Info("Start Plugin.");

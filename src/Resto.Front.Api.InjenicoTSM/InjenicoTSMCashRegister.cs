@@ -11,6 +11,7 @@ using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Devices;
 using Resto.Front.Api.Exceptions;
+using Resto.Front.Api.InjenicoTSM;
 using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;
@@ -242,7 +243,7 @@ namespace InjenicoTSM
                 if (newSettings == null)
                     throw new ArgumentNullException("newSettings");
                 cashRegisterSettings = (CashRegisterSettings)newSettings;
-                var NewSettings = new InjenicoTSMCashRegisterSettings(cashRegisterSettings);
+                var NewSettings = _injenicoSettings = new InjenicoTSMCashRegisterSettings(cashRegisterSettings);
                 if (state == Resto.Front.Api.Data.Device.State.FatalError)
                     Start();
                 if (oldSettings.IPSetting.Value != NewSettings.IPSetting.Value || oldSettings.PortSetting.Value != NewSettings.PortSetting.Value)
