@@ -94,7 +94,7 @@ namespace FrontHost
                 {
                     case "start":
                         Device.Start();
-                        return "started";
+                        return "start done";
                     case "stop":
                         Device.Stop();
                         return "stopped";

@@ -51,7 +51,6 @@ namespace InjenicoTSM.GMP
         public class ST_DEPARTMENT
         {
             public int Index;
-            public string name;
             public int taxRate;
         }
 

@@ -28,7 +28,7 @@ namespace InjenicoTSM.Internal
         {
             Check(GmpSmartDLL.StartPairing(out var answer), answer);
             stDepartments = Table(GmpSmartDLL.GetDepartments(out answer), answer, 3)
-                .Select(f => new PublicClass.ST_DEPARTMENT { Index = int.Parse(f[0]), name = f[1], taxRate = int.Parse(f[2]) }).ToList();
+                .Select(f => new PublicClass.ST_DEPARTMENT { Index = int.Parse(f[0]), taxRate = int.Parse(f[2]) }).ToList();
             GetDepartmentsOK = stDepartments.Count > 0;
             m_comboBoxCurrency = Table(GmpSmartDLL.GetCurrencies(out answer), answer, 2).ToDictionary(f => int.Parse(f[0]), f => f[1]);
             applications = Table(GmpSmartDLL.GetPaymentApplications(out answer), answer, 3)
