@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace InjenicoTSM.Tests
@@ -33,6 +34,13 @@ namespace InjenicoTSM.Tests
         }
 
         void Printed(string pattern) => Assert.Matches(pattern, paper.ToString());
+
+        /// <summary>A cashier whose answer to the next dialog is computed when it is asked.</summary>
+        class Cashier : TextReader
+        {
+            public Func<string> Answer;
+            public override string ReadLine() => Answer();
+        }
 
         static int FreePort()
         {
@@ -117,7 +125,7 @@ namespace InjenicoTSM.Tests
             Assert.Equal("cash=50 income=79.5 session=1 document=1", front.Run("cheque cash=50 card=Garanti:29.50"));
             Printed(@"Çay  2 x 10,00\s+KDV %10\s+20,00");
             Printed(@"Acı  1 x 1,00\s+KDV %20\s+1,00");
-            Printed(@"Su  1 x 5,00\s+KDV %20\s+5,00");
+            Printed(@"Su  1 x 5,00\s+KDV %0\s+5,00");
             Printed(@"Kola  1 x 8,00\s+KDV %20\s+8,00");
             Printed(@"TOPLAM\s+79,50\s+Garanti\s+29,50\s+NAKİT\s+50,00\s+FİŞ NO: 1");
 
@@ -144,7 +152,7 @@ namespace InjenicoTSM.Tests
         [Fact]
         public void PaperInvoiceCarriesTheNumbersTypedInItsDialog()
         {
-            var front = Started("0\n123\n1\n22233344455\n2\n9876543210\n3\n");
+            var front = Started("0\n123\n1\n22233344455\n2\n\n2\n9876543210\n3\n");
             front.Run("invoice");
             front.Run("item Su 5 2 1");
             Assert.Equal("cash=10 income=10 session=1 document=1", front.Run("cheque cash=10"));
@@ -168,7 +176,7 @@ namespace InjenicoTSM.Tests
             if (Directory.Exists(queue))
                 Directory.Delete(queue, true);
             var edmPort = FreePort();
-            var front = Started("1\n2\n1234567890\n6\nmusteri.example\n7\nAyşe\n9\n", $"edm=http://127.0.0.1:{edmPort}/");
+            var front = Started("1\n2\n1234567890\n6\nmusteri.example\n6\n\n7\nAyşe\n9\n", $"edm=http://127.0.0.1:{edmPort}/");
             front.Run("invoice");
             front.Run("item Çay 10 2 10");
             front.Run("item Köfte 45.50 1 20");
@@ -208,14 +216,22 @@ namespace InjenicoTSM.Tests
         [Fact]
         public void OpenSessionXAndZReports()
         {
-            var front = Started();
+            var cashier = new Cashier();
+            var front = new Front(new[] { "127.0.0.1", port.ToString(), "autoselect=off" }, cashier, screen);
+            front.Run("start");
             Assert.Equal("cash=0 income=0 session=1 document=0", front.Run("open"));
             front.Run("item Su 5 1 1");
             front.Run("cheque cash=5");
             Assert.Equal("cash=5 income=5 session=1 document=1", front.Run("x"));
+            front.Run("item Su 5 1 1");
+            Task<string> x = null;
+            cashier.Answer = () => { x = Task.Run(() => front.Run("x")); x.Wait(500); return "1"; };
+            Assert.Equal("cash=5 income=10 session=1 document=2", front.Run("cheque card=Garanti:5"));
+            Assert.Equal("cash=5 income=10 session=1 document=2", x.Result);
+            Assert.Equal("cash=5 income=5 session=1 document=2", front.Run("refund card=Akbank:5"));
             Assert.Equal("cash=0 income=0 session=2 document=0", front.Run("z"));
             Printed(@"X RAPORU\s+Z NO: 1  FİŞ SAYISI: 1\s+NAKİT\s+5,00");
-            Printed(@"Z RAPORU\s+Z NO: 1  FİŞ SAYISI: 1\s+NAKİT\s+5,00");
+            Printed(@"Z RAPORU\s+Z NO: 1  FİŞ SAYISI: 2\s+NAKİT\s+5,00\s+KREDİ KARTI\s+5,00");
         }
 
         [Fact]

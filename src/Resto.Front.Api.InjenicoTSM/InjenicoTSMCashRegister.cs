@@ -262,155 +262,158 @@ namespace InjenicoTSM
 
         public CashRegisterResult DoCheque(ChequeTask chequeTask, IViewManager viewManager, IOperationDataContext context)
         {
-            int r = 100;
-            var Operation = PluginContext.Operations;
-            Plugin.Log_Info($"DoCheque  ResultSum :{chequeTask.ResultSum} , IncreaseSum:{chequeTask.IncreaseSum} ,DiscountSum:{chequeTask.DiscountSum} , limint {Limitinvoice} ");
-
-
-            #region Данные заказа для исключения из фудкарты
-
-
-            try
+            lock (locker)
             {
-                Internal.Savereturn.orderid = chequeTask.OrderId;
-                Internal.Savereturn.order_number = chequeTask.OrderNumber;
-                Internal.Savereturn.order_comment = chequeTask.TextAfterCheque.Markup.ToString();
+                int r = 100;
+                var Operation = PluginContext.Operations;
+                Plugin.Log_Info($"DoCheque  ResultSum :{chequeTask.ResultSum} , IncreaseSum:{chequeTask.IncreaseSum} ,DiscountSum:{chequeTask.DiscountSum} , limint {Limitinvoice} ");
 
 
-
-                Internal.Savereturn.SavedZnoIIKO = (uint)PluginContext.Operations.GetCafeSessions().First().Number;
-            }
-            catch (Exception e)
-            {
-                Plugin.Log_Mess_Error(e.Message + e.StackTrace);
-
-            }
+                #region Данные заказа для исключения из фудкарты
 
 
-            #endregion
-            var tinvoice = (chequeTask.ResultSum + chequeTask.DiscountSum + chequeTask.IncreaseSum) * r;
-
-            if (tinvoice >= Limitinvoice)
-            {
-                Plugin.Log_Mess_Info($"Only invoice for cheks over {Limitinvoice / 100}");
-                InjenicoTSMPlugin.buttonstate = true;
-
-                string state = InjenicoTSMPlugin.buttonstate ? "Invoice ON" : "Invoice OFF";
-                Operation.UpdatePaymentScreenButtonState(InjenicoTSMPlugin.buttonid, state,
-                    InjenicoTSMPlugin.buttonstate);
-            }
-
-
-
-
-
-            CheckStarted();
-
-            if (chequeTask.IsCancellation)
-            {
-                string message = "IsCancellation not supported";
-
-                Plugin.Log_Mess_Error(message);
-                throw new Exception(message);
-            }
-            if (chequeTask.IsRefund)
-            {//Для возврата платежей c io картой
-                var totalCraetRefund = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "").Select(CardP => CardP).Sum(e => e.Sum);
-                if (totalCraetRefund > 0)
+                try
                 {
-                    const string message = "Refund to PAYMENT_BANKA_TRANSFERI not supported";
+                    Internal.Savereturn.orderid = chequeTask.OrderId;
+                    Internal.Savereturn.order_number = chequeTask.OrderNumber;
+                    Internal.Savereturn.order_comment = chequeTask.TextAfterCheque.Markup.ToString();
+
+
+
+                    Internal.Savereturn.SavedZnoIIKO = (uint)PluginContext.Operations.GetCafeSessions().First().Number;
+                }
+                catch (Exception e)
+                {
+                    Plugin.Log_Mess_Error(e.Message + e.StackTrace);
+
+                }
+
+
+                #endregion
+                var tinvoice = (chequeTask.ResultSum + chequeTask.DiscountSum + chequeTask.IncreaseSum) * r;
+
+                if (tinvoice >= Limitinvoice)
+                {
+                    Plugin.Log_Mess_Info($"Only invoice for cheks over {Limitinvoice / 100}");
+                    InjenicoTSMPlugin.buttonstate = true;
+
+                    string state = InjenicoTSMPlugin.buttonstate ? "Invoice ON" : "Invoice OFF";
+                    Operation.UpdatePaymentScreenButtonState(InjenicoTSMPlugin.buttonid, state,
+                        InjenicoTSMPlugin.buttonstate);
+                }
+
+
+
+
+
+                CheckStarted();
+
+                if (chequeTask.IsCancellation)
+                {
+                    string message = "IsCancellation not supported";
 
                     Plugin.Log_Mess_Error(message);
                     throw new Exception(message);
                 }
-                totalCraetRefund = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "1").Select(CardP => CardP).Sum(e => e.Sum);
-                if (totalCraetRefund > 0)
+                if (chequeTask.IsRefund)
+                {//Для возврата платежей c io картой
+                    var totalCraetRefund = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "").Select(CardP => CardP).Sum(e => e.Sum);
+                    if (totalCraetRefund > 0)
+                    {
+                        const string message = "Refund to PAYMENT_BANKA_TRANSFERI not supported";
+
+                        Plugin.Log_Mess_Error(message);
+                        throw new Exception(message);
+                    }
+                    totalCraetRefund = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "1").Select(CardP => CardP).Sum(e => e.Sum);
+                    if (totalCraetRefund > 0)
+                    {
+                        Plugin.Log_Info($"Возврат по фудкарте {totalCraetRefund}");
+                        GMP.ReversePayment_Click((uint)(totalCraetRefund * 100), InjenicoTSM.GMP.EPaymentTypes.REVERSE_PAYMENT_YEMEKCEKI, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
+
+                    }
+                    totalCraetRefund = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "2").Select(CardP => CardP).Sum(e => e.Sum);
+                    if (totalCraetRefund > 0)
+                    {
+                        Plugin.Log_Info($"Возврат по банковской карте на сумму {totalCraetRefund}");
+                        GMP.ReversePayment_Click((uint)(totalCraetRefund * 100), InjenicoTSM.GMP.EPaymentTypes.REVERSE_PAYMENT_BANK_CARD_VOID, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
+
+                    }
+                    if (chequeTask.CashPayment > 0)
+                    {
+                        GMP.PayinPayOut(-(int)(chequeTask.CashPayment * 100), "", InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
+                    }
+                    return GetCashRegisterData();
+                }
+
+
+
+
+                var TicketType = InjenicoTSM.GMP.Enum.TTicketType.TProcessSale;
+
+                if (chequeTask.CardPayments.Any(p => p.PaymentRegisterId == "1"))
                 {
-                    Plugin.Log_Info($"Возврат по фудкарте {totalCraetRefund}");
-                    GMP.ReversePayment_Click((uint)(totalCraetRefund * 100), InjenicoTSM.GMP.EPaymentTypes.REVERSE_PAYMENT_YEMEKCEKI, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
+                    InjenicoTSMPlugin.buttonstate = false;
+
+                    string state = InjenicoTSMPlugin.buttonstate ? "Invoice ON" : "Invoice OFF";
+                    Operation.UpdatePaymentScreenButtonState(InjenicoTSMPlugin.buttonid, state,
+                        InjenicoTSMPlugin.buttonstate);
+                    TicketType = InjenicoTSM.GMP.Enum.TTicketType.TYemekceki;
+                    if (chequeTask.CardPayments.Any(p => p.PaymentRegisterId != "1") || chequeTask.CashPayment > 0)
+                    {
+                        const string message = "FoodCard cannot combine to another type of payments";
+
+                        Plugin.Log_Mess_Error(message);
+                        throw new PaymentActionFailedException(message);
+                    }
+                    GMP.Cardselect(viewManager, 8, GetPaymentAppId("1", chequeTask.CardPayments.FirstOrDefault(x => x.PaymentRegisterId == "1").Name), InjenicoSettings.PaymentApplicationsAutoSelect_Setting.Value);
 
                 }
-                totalCraetRefund = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "2").Select(CardP => CardP).Sum(e => e.Sum);
-                if (totalCraetRefund > 0)
+                var EMD = new InjenicoTSM.EDM.EDMCL(cashRegisterSettings);
+                var stInvoiceInfo = new InjenicoTSM.GMP.PublicClass.ST_INVIOCE_INFO();
+                if (InjenicoTSMPlugin.buttonstate)
                 {
-                    Plugin.Log_Info($"Возврат по банковской карте на сумму {totalCraetRefund}");
-                    GMP.ReversePayment_Click((uint)(totalCraetRefund * 100), InjenicoTSM.GMP.EPaymentTypes.REVERSE_PAYMENT_BANK_CARD_VOID, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
+                    TicketType = CreateEMDInvoice(chequeTask, viewManager, stInvoiceInfo, TicketType, InjenicoSettings, EMD);
+                }
+                if (InjenicoSettings.EDM_BooleanSetting.Value)
+                {
+                    EMD.SendInvoice();
+                }
+                var orderById = Operation.TryGetOrderById(chequeTask.OrderId);
+                List<Internal.CashSale2> chequeTaskInternal = CreateChequeTaskInternal(chequeTask, orderById);
+                if (BatchMode)
+                {
+                    BatchModeSale();
+                }
+                else
+                {
+                    ListModeModeSale(chequeTaskInternal, stInvoiceInfo, TicketType);
+                }
+                //Skidka Function  
+                GMP.DiscorInpress(chequeTask);
+                PluginContext.Log.InfoFormat($"Device: '{DeviceName} ({deviceId})'. Cheque printed.");
+
+                if (chequeTask.CardPayments.Count > 0)
+                {
+                    Payment_Click("2", InjenicoTSM.GMP.EPaymentTypes.PAYMENT_BANK_CARD, chequeTask, viewManager, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value, InjenicoSettings.PaymentApplicationsAutoSelect_Setting.Value);
+
+                    Payment_Click("1", InjenicoTSM.GMP.EPaymentTypes.PAYMENT_YEMEKCEKI, chequeTask, viewManager, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value, InjenicoSettings.PaymentApplicationsAutoSelect_Setting.Value);
+
+                    Payment_Click("", InjenicoTSM.GMP.EPaymentTypes.PAYMENT_BANKA_TRANSFERI, chequeTask, viewManager, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value, InjenicoSettings.PaymentApplicationsAutoSelect_Setting.Value);
 
                 }
+
+
                 if (chequeTask.CashPayment > 0)
                 {
-                    GMP.PayinPayOut(-(int)(chequeTask.CashPayment * 100), "", InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
+                    GMP.Payment_Click((uint)(chequeTask.CashPayment * 100), DocToString(chequeTask.TextAfterCheque) + DocToString(chequeTask.TextBeforeCheque), InjenicoTSM.GMP.EPaymentTypes.PAYMENT_CASH_TL, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
                 }
-                return GetCashRegisterData();
+
+                GMP.CloseTicket(10000);
+                var cashRegisterData = GetCashRegisterData();
+                cashRegisterData.ChequeVatTotalizers = GetVatTotalizers(chequeTask);
+                return cashRegisterData;
             }
-
-
-
-
-            var TicketType = InjenicoTSM.GMP.Enum.TTicketType.TProcessSale;
-
-            if (chequeTask.CardPayments.Any(p => p.PaymentRegisterId == "1"))
-            {
-                InjenicoTSMPlugin.buttonstate = false;
-
-                string state = InjenicoTSMPlugin.buttonstate ? "Invoice ON" : "Invoice OFF";
-                Operation.UpdatePaymentScreenButtonState(InjenicoTSMPlugin.buttonid, state,
-                    InjenicoTSMPlugin.buttonstate);
-                TicketType = InjenicoTSM.GMP.Enum.TTicketType.TYemekceki;
-                if (chequeTask.CardPayments.Any(p => p.PaymentRegisterId != "1") || chequeTask.CashPayment > 0)
-                {
-                    const string message = "FoodCard cannot combine to another type of payments";
-
-                    Plugin.Log_Mess_Error(message);
-                    throw new PaymentActionFailedException(message);
-                }
-                GMP.Cardselect(viewManager, 8, GetPaymentAppId("1", chequeTask.CardPayments.FirstOrDefault(x => x.PaymentRegisterId == "1").Name), InjenicoSettings.PaymentApplicationsAutoSelect_Setting.Value);
-
-            }
-            var EMD = new InjenicoTSM.EDM.EDMCL(cashRegisterSettings);
-            var stInvoiceInfo = new InjenicoTSM.GMP.PublicClass.ST_INVIOCE_INFO();
-            if (InjenicoTSMPlugin.buttonstate)
-            {
-                TicketType = CreateEMDInvoice(chequeTask, viewManager, stInvoiceInfo, TicketType, InjenicoSettings, EMD);
-            }
-            if (InjenicoSettings.EDM_BooleanSetting.Value)
-            {
-                EMD.SendInvoice();
-            }
-            var orderById = Operation.TryGetOrderById(chequeTask.OrderId);
-            List<Internal.CashSale2> chequeTaskInternal = CreateChequeTaskInternal(chequeTask, orderById);
-            if (BatchMode)
-            {
-                BatchModeSale();
-            }
-            else
-            {
-                ListModeModeSale(chequeTaskInternal, stInvoiceInfo, TicketType);
-            }
-            //Skidka Function  
-            GMP.DiscorInpress(chequeTask);
-            PluginContext.Log.InfoFormat($"Device: '{DeviceName} ({deviceId})'. Cheque printed.");
-
-            if (chequeTask.CardPayments.Count > 0)
-            {
-                Payment_Click("2", InjenicoTSM.GMP.EPaymentTypes.PAYMENT_BANK_CARD, chequeTask, viewManager, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value, InjenicoSettings.PaymentApplicationsAutoSelect_Setting.Value);
-
-                Payment_Click("1", InjenicoTSM.GMP.EPaymentTypes.PAYMENT_YEMEKCEKI, chequeTask, viewManager, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value, InjenicoSettings.PaymentApplicationsAutoSelect_Setting.Value);
-
-                Payment_Click("", InjenicoTSM.GMP.EPaymentTypes.PAYMENT_BANKA_TRANSFERI, chequeTask, viewManager, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value, InjenicoSettings.PaymentApplicationsAutoSelect_Setting.Value);
-
-            }
-
-
-            if (chequeTask.CashPayment > 0)
-            {
-                GMP.Payment_Click((uint)(chequeTask.CashPayment * 100), DocToString(chequeTask.TextAfterCheque) + DocToString(chequeTask.TextBeforeCheque), InjenicoTSM.GMP.EPaymentTypes.PAYMENT_CASH_TL, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
-            }
-
-            GMP.CloseTicket(10000);
-            var cashRegisterData = GetCashRegisterData();
-            cashRegisterData.ChequeVatTotalizers = GetVatTotalizers(chequeTask);
-            return cashRegisterData;
         }
 
 
@@ -445,7 +448,7 @@ namespace InjenicoTSM
                 var table = InjenicoSettings.deviceSettings.FiscalRegisterTaxItems.FirstOrDefault(tx => tx.TaxId == sale.TaxId);
                 var taxPercent = (table?.TaxPercent ?? 0);
                 Plugin.Log_Info($"Try to find Department for {sale.Name}, Price: {sale.Price}, Amount: {sale.Amount}, %Tax: {taxPercent}");
-                var department = (taxPercent == 0)
+                var department = (table == null)
                     ? allDepartments.FirstOrDefault(d => d.TaxRateNormalized == 20)
                     : allDepartments.FirstOrDefault(d => d.TaxRateNormalized == taxPercent);
 
@@ -542,7 +545,7 @@ namespace InjenicoTSM
                             case 2:
                                 var fieldIndex = invoiceRows[r].Split(':');
                                 var answer = viewManager.ShowKeyboard(fieldIndex[0], "11111111111", false, 11);
-                                var digit = answer.All(char.IsDigit);
+                                var digit = answer == null || answer.All(char.IsDigit);
                                 if (!digit)
                                 {
                                     Plugin.Log_Mess_Error("Only Digit must be");
@@ -583,7 +586,7 @@ namespace InjenicoTSM
                                     var field = invoiceRows[r].Split(':');
                                     var answerstr = viewManager.ShowKeyboard(field[0], field[1], false, 50);
 
-                                    if (r == 6 && !answerstr.Contains("@"))
+                                    if (r == 6 && (answerstr == null || !answerstr.Contains("@")))
                                     {
                                         Plugin.Log_Mess_Error("Email must have @");
                                         answerstr = "test@mail.example";
@@ -850,41 +853,44 @@ namespace InjenicoTSM
 
         public CashRegisterResult GetCashRegisterData()
         {
-            if (Limitinvoice == 0)
+            lock (locker)
             {
-                Limitinvoice = GMP.GetTLV(0xDFED54);
+                if (Limitinvoice == 0)
+                {
+                    Limitinvoice = GMP.GetTLV(0xDFED54);
 
+                }
+
+                var data = GMP.GetData();
+
+                decimal cashDeposit = (decimal)data.AvansTotalAmount / 100;
+
+                decimal cashWidthrow = (decimal)data.OdemeTotalAmount / 100;
+                decimal cashMoneyA = cashDeposit - cashWidthrow;
+                decimal paymentCashSale = (decimal)(data.payment.cashTotal + data.invoice.cashTotalAmount) / 100;
+                decimal Cash = cashMoneyA + paymentCashSale;
+
+                decimal TotalIncome = ((decimal)(data.invoice.TotalAmount - data.invoice.cashTotalAmount) / 100) +
+                                      paymentCashSale +
+                                      ((decimal)data.payment.creditTotal / 100) +
+                                      ((decimal)data.payment.otherTotal / 100) -
+                                      Internal.Savereturn.amount_to_return +
+                                      ((decimal)data.FoodRcptTotAmount / 100);
+
+
+                Plugin.Log_Info("Cash = cashDeposit - cashWidthrow + paymentCashSale (data.payment.cashTotal + data.invoice.cashTotalAmount)");
+                Plugin.Log_Info("Cash: " + cashDeposit +
+                                " - " + cashWidthrow +
+                                " + " + paymentCashSale +
+                                " = " + Cash +
+                                ". TotalIncome: " + TotalIncome);
+
+                if (test)
+                {
+                    return new CashRegisterResult(null, null, data.ZNo, "", data.FNo, null, null, "", "", "", null);
+                }
+                return new CashRegisterResult(Cash, TotalIncome, data.ZNo, "", data.FNo, null, null, "", "", "", null);
             }
-
-            var data = GMP.GetData();
-
-            decimal cashDeposit = (decimal)data.AvansTotalAmount / 100;
-
-            decimal cashWidthrow = (decimal)data.OdemeTotalAmount / 100;
-            decimal cashMoneyA = cashDeposit - cashWidthrow;
-            decimal paymentCashSale = (decimal)(data.payment.cashTotal + data.invoice.cashTotalAmount) / 100;
-            decimal Cash = cashMoneyA + paymentCashSale;
-
-            decimal TotalIncome = ((decimal)(data.invoice.TotalAmount - data.invoice.cashTotalAmount) / 100) +
-                                  paymentCashSale +
-                                  ((decimal)data.payment.creditTotal / 100) +
-                                  ((decimal)data.payment.otherTotal / 100) -
-                                  Internal.Savereturn.amount_to_return +
-                                  ((decimal)data.FoodRcptTotAmount / 100);
-
-
-            Plugin.Log_Info("Cash = cashDeposit - cashWidthrow + paymentCashSale (data.payment.cashTotal + data.invoice.cashTotalAmount)");
-            Plugin.Log_Info("Cash: " + cashDeposit +
-                            " - " + cashWidthrow +
-                            " + " + paymentCashSale +
-                            " = " + Cash +
-                            ". TotalIncome: " + TotalIncome);
-
-            if (test)
-            {
-                return new CashRegisterResult(null, null, data.ZNo, "", data.FNo, null, null, "", "", "", null);
-            }
-            return new CashRegisterResult(Cash, TotalIncome, data.ZNo, "", data.FNo, null, null, "", "", "", null);
         }
 
         public CashRegisterResult DoZReport(ICafeSession cafeSession, ZReportTask task, IUser cashier, IViewManager viewManager)
@@ -895,6 +901,7 @@ namespace InjenicoTSM
                 try
                 {
                     GMP.FunctionMessage(InjenicoTSM.GMP.Enum.FunctionFlags.GMP_Z_Report);
+                    Internal.Savereturn.amount_to_return = 0;
                 }
                 catch (Exception e)
                 {

@@ -280,9 +280,9 @@ namespace FrontHost
 
         public string ShowKeyboard(string title, string initialText, bool isMultiline, int maxTextLength)
         {
-            output.WriteLine($"{title} [{initialText}]:");
+            output.WriteLine($"{title} [{initialText}] (empty: cancel):");
             var text = Ask();
-            return text.Length > maxTextLength ? text.Substring(0, maxTextLength) : text;
+            return text.Length == 0 ? null : text.Length > maxTextLength ? text.Substring(0, maxTextLength) : text;
         }
 
         public InputDialogResult ShowInputDialog(string title, InputDialogTypes type)
