@@ -10,7 +10,7 @@ namespace InjenicoTSM
 
         public static string SetEncoding(byte[] arr)
         {
-            return Encoding.GetEncoding(65001).GetString(arr);
+            return Encoding.UTF8.GetString(arr);
         }
 
         public static string SetEncoding(byte[] arr, int index, int len)

@@ -27,7 +27,7 @@ namespace InjenicoTSM
     {
         public static bool errorshow = true;
         public static object locker = new object();
-        public static uint Limitinvoice;
+        public static uint InvoiceLimit;
         private static InjenicoTSM.Internal.GMPRus GMP;
         private readonly Guid deviceId;
         private CashRegisterSettings cashRegisterSettings;
@@ -195,7 +195,7 @@ namespace InjenicoTSM
                     return;
 
                 }
-                Limitinvoice = GMP.GetTLV(0xDFED54);
+                InvoiceLimit = GMP.GetTLV(0xDFED54);
 
                 if (GMP.GetDepartmentsOK)
                 {
@@ -264,9 +264,8 @@ namespace InjenicoTSM
         {
             lock (locker)
             {
-                int r = 100;
                 var Operation = PluginContext.Operations;
-                Plugin.Log_Info($"DoCheque  ResultSum :{chequeTask.ResultSum} , IncreaseSum:{chequeTask.IncreaseSum} ,DiscountSum:{chequeTask.DiscountSum} , limint {Limitinvoice} ");
+                Plugin.Log_Info($"DoCheque  ResultSum :{chequeTask.ResultSum} , IncreaseSum:{chequeTask.IncreaseSum} ,DiscountSum:{chequeTask.DiscountSum} , limint {InvoiceLimit} ");
 
 
                 #region Данные заказа для исключения из фудкарты
@@ -290,15 +289,15 @@ namespace InjenicoTSM
 
 
                 #endregion
-                var tinvoice = (chequeTask.ResultSum + chequeTask.DiscountSum + chequeTask.IncreaseSum) * r;
+                var totalKurus = (chequeTask.ResultSum + chequeTask.DiscountSum + chequeTask.IncreaseSum) * 100;
 
-                if (tinvoice >= Limitinvoice)
+                if (totalKurus >= InvoiceLimit)
                 {
-                    Plugin.Log_Mess_Info($"Only invoice for cheks over {Limitinvoice / 100}");
+                    Plugin.Log_Mess_Info($"Only invoice for cheks over {InvoiceLimit / 100}");
                     InjenicoTSMPlugin.buttonstate = true;
 
-                    string state = InjenicoTSMPlugin.buttonstate ? "Invoice ON" : "Invoice OFF";
-                    Operation.UpdatePaymentScreenButtonState(InjenicoTSMPlugin.buttonid, state,
+                    string caption = InjenicoTSMPlugin.buttonstate ? "Invoice ON" : "Invoice OFF";
+                    Operation.UpdatePaymentScreenButtonState(InjenicoTSMPlugin.buttonid, caption,
                         InjenicoTSMPlugin.buttonstate);
                 }
 
@@ -317,26 +316,26 @@ namespace InjenicoTSM
                 }
                 if (chequeTask.IsRefund)
                 {//Для возврата платежей c io картой
-                    var totalCraetRefund = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "").Select(CardP => CardP).Sum(e => e.Sum);
-                    if (totalCraetRefund > 0)
+                    var refundSum = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "").Sum(e => e.Sum);
+                    if (refundSum > 0)
                     {
                         const string message = "Refund to PAYMENT_BANKA_TRANSFERI not supported";
 
                         Plugin.Log_Mess_Error(message);
                         throw new Exception(message);
                     }
-                    totalCraetRefund = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "1").Select(CardP => CardP).Sum(e => e.Sum);
-                    if (totalCraetRefund > 0)
+                    refundSum = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "1").Sum(e => e.Sum);
+                    if (refundSum > 0)
                     {
-                        Plugin.Log_Info($"Возврат по фудкарте {totalCraetRefund}");
-                        GMP.ReversePayment_Click((uint)(totalCraetRefund * 100), InjenicoTSM.GMP.EPaymentTypes.REVERSE_PAYMENT_YEMEKCEKI, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
+                        Plugin.Log_Info($"Возврат по фудкарте {refundSum}");
+                        GMP.ReversePayment_Click((uint)(refundSum * 100), InjenicoTSM.GMP.EPaymentTypes.REVERSE_PAYMENT_YEMEKCEKI, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
 
                     }
-                    totalCraetRefund = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "2").Select(CardP => CardP).Sum(e => e.Sum);
-                    if (totalCraetRefund > 0)
+                    refundSum = chequeTask.CardPayments.Where(p => p.PaymentRegisterId == "2").Sum(e => e.Sum);
+                    if (refundSum > 0)
                     {
-                        Plugin.Log_Info($"Возврат по банковской карте на сумму {totalCraetRefund}");
-                        GMP.ReversePayment_Click((uint)(totalCraetRefund * 100), InjenicoTSM.GMP.EPaymentTypes.REVERSE_PAYMENT_BANK_CARD_VOID, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
+                        Plugin.Log_Info($"Возврат по банковской карте на сумму {refundSum}");
+                        GMP.ReversePayment_Click((uint)(refundSum * 100), InjenicoTSM.GMP.EPaymentTypes.REVERSE_PAYMENT_BANK_CARD_VOID, InjenicoSettings.PrintDisplayTransactionLogs_Setting.Value);
 
                     }
                     if (chequeTask.CashPayment > 0)
@@ -355,8 +354,8 @@ namespace InjenicoTSM
                 {
                     InjenicoTSMPlugin.buttonstate = false;
 
-                    string state = InjenicoTSMPlugin.buttonstate ? "Invoice ON" : "Invoice OFF";
-                    Operation.UpdatePaymentScreenButtonState(InjenicoTSMPlugin.buttonid, state,
+                    string caption = InjenicoTSMPlugin.buttonstate ? "Invoice ON" : "Invoice OFF";
+                    Operation.UpdatePaymentScreenButtonState(InjenicoTSMPlugin.buttonid, caption,
                         InjenicoTSMPlugin.buttonstate);
                     TicketType = InjenicoTSM.GMP.Enum.TTicketType.TYemekceki;
                     if (chequeTask.CardPayments.Any(p => p.PaymentRegisterId != "1") || chequeTask.CashPayment > 0)
@@ -369,15 +368,15 @@ namespace InjenicoTSM
                     GMP.Cardselect(viewManager, 8, GetPaymentAppId("1", chequeTask.CardPayments.FirstOrDefault(x => x.PaymentRegisterId == "1").Name), InjenicoSettings.PaymentApplicationsAutoSelect_Setting.Value);
 
                 }
-                var EMD = new InjenicoTSM.EDM.EDMCL(cashRegisterSettings);
+                var EDM = new InjenicoTSM.EDM.EDMCL(cashRegisterSettings);
                 var stInvoiceInfo = new InjenicoTSM.GMP.PublicClass.ST_INVIOCE_INFO();
                 if (InjenicoTSMPlugin.buttonstate)
                 {
-                    TicketType = CreateEMDInvoice(chequeTask, viewManager, stInvoiceInfo, TicketType, InjenicoSettings, EMD);
+                    TicketType = CreateInvoice(chequeTask, viewManager, stInvoiceInfo, TicketType, InjenicoSettings, EDM);
                 }
                 if (InjenicoSettings.EDM_BooleanSetting.Value)
                 {
-                    EMD.SendInvoice();
+                    EDM.SendInvoice();
                 }
                 var orderById = Operation.TryGetOrderById(chequeTask.OrderId);
                 List<Internal.CashSale2> chequeTaskInternal = CreateChequeTaskInternal(chequeTask, orderById);
@@ -387,7 +386,7 @@ namespace InjenicoTSM
                 }
                 else
                 {
-                    ListModeModeSale(chequeTaskInternal, stInvoiceInfo, TicketType);
+                    ListModeSale(chequeTaskInternal, stInvoiceInfo, TicketType);
                 }
                 //Skidka Function  
                 GMP.DiscorInpress(chequeTask);
@@ -430,9 +429,9 @@ namespace InjenicoTSM
             throw new NotSupportedException();
         }
 
-        private void ListModeModeSale(IEnumerable<Internal.CashSale2> sales, InjenicoTSM.GMP.PublicClass.ST_INVIOCE_INFO invoiceInfo, InjenicoTSM.GMP.Enum.TTicketType type)
+        private void ListModeSale(IEnumerable<Internal.CashSale2> sales, InjenicoTSM.GMP.PublicClass.ST_INVIOCE_INFO invoiceInfo, InjenicoTSM.GMP.Enum.TTicketType type)
         {
-            SendPositions(sales, invoiceInfo, type, (deptIndex, sale, type1, stInvoiceInfo) => GMP.DepartmentSale(deptIndex, sale, type1, stInvoiceInfo));
+            SendPositions(sales, invoiceInfo, type, (deptIndex, sale, ticketType, stInvoiceInfo) => GMP.DepartmentSale(deptIndex, sale, ticketType, stInvoiceInfo));
         }
 
         private void SendPositions(
@@ -482,23 +481,23 @@ namespace InjenicoTSM
         }
 
 
-        private static InjenicoTSM.GMP.Enum.TTicketType CreateEMDInvoice(ChequeTask chequeTask, IViewManager viewManager, InjenicoTSM.GMP.PublicClass.ST_INVIOCE_INFO stInvoiceInfo, InjenicoTSM.GMP.Enum.TTicketType type, InjenicoTSMCashRegisterSettings settings, InjenicoTSM.EDM.EDMCL EDM)
+        private static InjenicoTSM.GMP.Enum.TTicketType CreateInvoice(ChequeTask chequeTask, IViewManager viewManager, InjenicoTSM.GMP.PublicClass.ST_INVIOCE_INFO stInvoiceInfo, InjenicoTSM.GMP.Enum.TTicketType type, InjenicoTSMCashRegisterSettings settings, InjenicoTSM.EDM.EDMCL EDM)
         {
             try
             {
                 if (InjenicoTSMPlugin.buttonstate)
                 {
                     var invoiceRows = new List<string>();
-                    int choise = 0;
-                    var choises = new List<string>
+                    int choice = 0;
+                    var choices = new List<string>
                     {
                         "Paper Invoice", "E-Archive",
                     };
-                    if (InjenicoTSM.InjenicoTSMCashRegister._injenicoSettings.EDM_BooleanSetting.Value)
+                    if (settings.EDM_BooleanSetting.Value)
                     {
-                        choise = viewManager.ShowChooserPopup("Invoice Type", choises);
+                        choice = viewManager.ShowChooserPopup("Invoice Type", choices);
                     }
-                    switch (choise)
+                    switch (choice)
                     {
                         case -1:
                             Plugin.Log_Info("User cancel Invoice");
@@ -535,16 +534,16 @@ namespace InjenicoTSM
                     bool loop = true;
                     do
                     {
-                        int r = viewManager.ShowChooserPopup("Invoice", invoiceRows);
-                        switch (r)
+                        int row = viewManager.ShowChooserPopup("Invoice", invoiceRows);
+                        switch (row)
                         {
                             case -1:
                                 Plugin.Log_Info("User cancel Invoice");
                                 throw new Exception("User cancel Invoice");
                             case 1:
                             case 2:
-                                var fieldIndex = invoiceRows[r].Split(':');
-                                var answer = viewManager.ShowKeyboard(fieldIndex[0], "11111111111", false, 11);
+                                var idField = invoiceRows[row].Split(':');
+                                var answer = viewManager.ShowKeyboard(idField[0], "11111111111", false, 11);
                                 var digit = answer == null || answer.All(char.IsDigit);
                                 if (!digit)
                                 {
@@ -555,21 +554,21 @@ namespace InjenicoTSM
                                     answer = "11111111111";
 
                                 }
-                                invoiceRows[r] = fieldIndex[0] + ":" + answer;
+                                invoiceRows[row] = idField[0] + ":" + answer;
                                 break;
 
                             case 0:
-                                var invoiceNumber = invoiceRows[r].Split(':');
-                                var answerj = viewManager.ShowInputDialog(invoiceNumber[0], InputDialogTypes.NumberPositive) as NumberInputDialogResult;
-                                if (answerj != null)
+                                var invoiceNumber = invoiceRows[row].Split(':');
+                                var numberResult = viewManager.ShowInputDialog(invoiceNumber[0], InputDialogTypes.NumberPositive) as NumberInputDialogResult;
+                                if (numberResult != null)
                                 {
-                                    var answerInvoce = answerj.Number.ToString();
-                                    if (answerInvoce == null || answerInvoce == "")
+                                    var invoiceNo = numberResult.Number.ToString();
+                                    if (invoiceNo == null || invoiceNo == "")
                                     {
-                                        answerInvoce = "1";
+                                        invoiceNo = "1";
 
                                     }
-                                    invoiceRows[r] = invoiceNumber[0] + ":" + answerInvoce;
+                                    invoiceRows[row] = invoiceNumber[0] + ":" + invoiceNo;
                                 }
                                 break;
                             case 3:
@@ -577,16 +576,16 @@ namespace InjenicoTSM
                             case 5:
                             case 6:
 
-                                if (choise == 0)
+                                if (choice == 0)
                                 {
                                     loop = false;
                                 }
                                 else
                                 {
-                                    var field = invoiceRows[r].Split(':');
+                                    var field = invoiceRows[row].Split(':');
                                     var answerstr = viewManager.ShowKeyboard(field[0], field[1], false, 50);
 
-                                    if (r == 6 && (answerstr == null || !answerstr.Contains("@")))
+                                    if (row == 6 && (answerstr == null || !answerstr.Contains("@")))
                                     {
                                         Plugin.Log_Mess_Error("Email must have @");
                                         answerstr = "test@mail.example";
@@ -596,14 +595,14 @@ namespace InjenicoTSM
                                         answerstr = "1";
 
                                     }
-                                    invoiceRows[r] = field[0] + ":" + answerstr;
+                                    invoiceRows[row] = field[0] + ":" + answerstr;
                                 }
                                 break;
                             case 7:
                             case 8:
-                                if (choise == 1)
+                                if (choice == 1)
                                 {
-                                    var field = invoiceRows[r].Split(':');
+                                    var field = invoiceRows[row].Split(':');
                                     var answerstr = viewManager.ShowKeyboard(field[0], field[1], false, 50);
 
                                     if (answerstr == null || answerstr == "")
@@ -611,7 +610,7 @@ namespace InjenicoTSM
                                         answerstr = "1";
 
                                     }
-                                    invoiceRows[r] = field[0] + ":" + answerstr;
+                                    invoiceRows[row] = field[0] + ":" + answerstr;
                                 }
                                 else
                                 {
@@ -631,9 +630,9 @@ namespace InjenicoTSM
                     {
                         Plugin.Log_Info(s);
                     }
-                    if (choise == 1)
+                    if (choice == 1)
                     {
-                        var cus = new InjenicoTSM.EDM.EDMCL.Customerinfo
+                        var customer = new InjenicoTSM.EDM.EDMCL.Customerinfo
                         {
                             Adress = invoiceRows[3].Split(':')[1],
                             City = invoiceRows[4].Split(':')[1],
@@ -643,7 +642,7 @@ namespace InjenicoTSM
                             Surname = invoiceRows[8].Split(':')[1],
                             Tax_id_number = invoiceRows[2].Split(':')[1]
                         };
-                        EDM.CreateOrder(chequeTask, cus);
+                        EDM.CreateOrder(chequeTask, customer);
                     }
                     var invoiceType = InjenicoTSM.GMP.Enum.InvoiceType.PAPER_INVOICE;
 
@@ -732,12 +731,12 @@ namespace InjenicoTSM
                         var chequeSale = chequeTask.Sales.FirstOrDefault(s => s.ProductId == assignedModifier.Product.Id);
                         if (chequeSale != null)
                         {
-                            var num = new Internal.CashSale2(chequeSale)
+                            var modifierSale = new Internal.CashSale2(chequeSale)
                             {
                                 Amount = assignedModifier.Amount,
                                 Sum = assignedModifier.ResultSum
                             };
-                            chequeTaskInternal.Add(num);
+                            chequeTaskInternal.Add(modifierSale);
                         }
                     }
                 }
@@ -759,15 +758,15 @@ namespace InjenicoTSM
                 if (citem != null)
                 {
                     var primaryComponent = citem.PrimaryComponent;
-                    var sale1 = chequeTask.Sales.FirstOrDefault(s => s.ProductId == primaryComponent.Product.Id);
-                    if (sale1 != null)
+                    var primarySale = chequeTask.Sales.FirstOrDefault(s => s.ProductId == primaryComponent.Product.Id);
+                    if (primarySale != null)
                     {
-                        var cashSale1 = new Internal.CashSale2(sale1)
+                        var componentSale = new Internal.CashSale2(primarySale)
                         {
                             Price = primaryComponent.ResultSum,
                             Amount = citem.Amount
                         };
-                        chequeTaskInternal.Add(cashSale1);
+                        chequeTaskInternal.Add(componentSale);
                         if (citem.SecondaryComponent != null)
                         {
                             var secondaryComponent = citem.SecondaryComponent;
@@ -776,38 +775,38 @@ namespace InjenicoTSM
                             {
                                 continue;
                             }
-                            cashSale1 = new Internal.CashSale2(chequeSale)
+                            componentSale = new Internal.CashSale2(chequeSale)
                             {
                                 Price = secondaryComponent.ResultSum,
                                 Amount = citem.Amount
                             };
-                            chequeTaskInternal.Add(cashSale1);
+                            chequeTaskInternal.Add(componentSale);
                         }
                         foreach (var commonModifier in citem.CommonModifiers.Where(a => !a.Deleted).ToList())
                         {
                             var chequeSale = chequeTask.Sales.FirstOrDefault(s => s.ProductId == commonModifier.Product.Id);
                             if (chequeSale != null)
                             {
-                                cashSale1 = new Internal.CashSale2(chequeSale)
+                                componentSale = new Internal.CashSale2(chequeSale)
                                 {
                                     Amount = commonModifier.Amount,
                                     Sum = commonModifier.ResultSum
                                 };
-                                chequeTaskInternal.Add(cashSale1);
+                                chequeTaskInternal.Add(componentSale);
                             }
                         }
                     }
                 }
             }
 
-            foreach (var sale1 in chequeTask.Sales.Where(s => s.ProductId == Guid.Empty))
+            foreach (var sale in chequeTask.Sales.Where(s => s.ProductId == Guid.Empty))
             {
-                chequeTaskInternal.Add(new Internal.CashSale2(sale1));
+                chequeTaskInternal.Add(new Internal.CashSale2(sale));
             }
-            var x = chequeTaskInternal.Sum(a => a.Sum);
-            if (x != sum || x != chequeTask.ResultSum)
+            var internalSum = chequeTaskInternal.Sum(a => a.Sum);
+            if (internalSum != sum || internalSum != chequeTask.ResultSum)
             {
-                Plugin.Log_Error($"chequeTaskInternal.Sum == {x}, chequeTask.Sales.Sum == {sum}, chequeTask.ResultSum == {chequeTask.ResultSum}");
+                Plugin.Log_Error($"chequeTaskInternal.Sum == {internalSum}, chequeTask.Sales.Sum == {sum}, chequeTask.ResultSum == {chequeTask.ResultSum}");
                 throw new PaymentActionFailedException("Amount of prepayment is not equals to cheque amount");
             }
             return chequeTaskInternal;
@@ -822,15 +821,14 @@ namespace InjenicoTSM
         {
             var total = chequeTask.CardPayments
                 .Where(p => p.PaymentRegisterId == type)
-                .Select(CardP => CardP)
                 .Sum(e => e.Sum);
             if (total > 0)
             {
                 if (type == "2")
                 {
-                    ChequePayment t = chequeTask.CardPayments
+                    ChequePayment payment = chequeTask.CardPayments
                         .FirstOrDefault(p => p.PaymentRegisterId == type);
-                    GMP.Cardselect(viewManager, 24, GetPaymentAppId(type, t.Name), paymentApplicationsAutoMapping);
+                    GMP.Cardselect(viewManager, 24, GetPaymentAppId(type, payment.Name), paymentApplicationsAutoMapping);
 
                 }
                 GMP.Payment_Click((uint)(total * 100), DocToString(chequeTask.TextAfterCheque) + DocToString(chequeTask.TextBeforeCheque), EPaymentType, printLogs);
@@ -855,9 +853,9 @@ namespace InjenicoTSM
         {
             lock (locker)
             {
-                if (Limitinvoice == 0)
+                if (InvoiceLimit == 0)
                 {
-                    Limitinvoice = GMP.GetTLV(0xDFED54);
+                    InvoiceLimit = GMP.GetTLV(0xDFED54);
 
                 }
 
@@ -865,10 +863,10 @@ namespace InjenicoTSM
 
                 decimal cashDeposit = (decimal)data.AvansTotalAmount / 100;
 
-                decimal cashWidthrow = (decimal)data.OdemeTotalAmount / 100;
-                decimal cashMoneyA = cashDeposit - cashWidthrow;
+                decimal cashWithdraw = (decimal)data.OdemeTotalAmount / 100;
+                decimal cashInOut = cashDeposit - cashWithdraw;
                 decimal paymentCashSale = (decimal)(data.payment.cashTotal + data.invoice.cashTotalAmount) / 100;
-                decimal Cash = cashMoneyA + paymentCashSale;
+                decimal Cash = cashInOut + paymentCashSale;
 
                 decimal TotalIncome = ((decimal)(data.invoice.TotalAmount - data.invoice.cashTotalAmount) / 100) +
                                       paymentCashSale +
@@ -878,9 +876,9 @@ namespace InjenicoTSM
                                       ((decimal)data.FoodRcptTotAmount / 100);
 
 
-                Plugin.Log_Info("Cash = cashDeposit - cashWidthrow + paymentCashSale (data.payment.cashTotal + data.invoice.cashTotalAmount)");
+                Plugin.Log_Info("Cash = cashDeposit - cashWithdraw + paymentCashSale (data.payment.cashTotal + data.invoice.cashTotalAmount)");
                 Plugin.Log_Info("Cash: " + cashDeposit +
-                                " - " + cashWidthrow +
+                                " - " + cashWithdraw +
                                 " + " + paymentCashSale +
                                 " = " + Cash +
                                 ". TotalIncome: " + TotalIncome);
@@ -967,7 +965,7 @@ namespace InjenicoTSM
                 try
                 {
                     GMP.FunctionMessage(InjenicoTSM.GMP.Enum.FunctionFlags.GMP_X_Report);
-                    Limitinvoice = GMP.GetTLV(0xDFED54);
+                    InvoiceLimit = GMP.GetTLV(0xDFED54);
 
                 }
                 catch (Exception e)

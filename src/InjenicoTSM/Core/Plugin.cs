@@ -25,8 +25,8 @@ namespace InjenicoTSM.Core.Plugin
             {
                 InjenicoTSMPlugin.buttonstate = !InjenicoTSMPlugin.buttonstate;
 
-                string state = InjenicoTSMPlugin.buttonstate ? "Invoice ON" : "Invoice OFF";
-                operations.UpdatePaymentScreenButtonState(InjenicoTSMPlugin.buttonid, state,
+                string caption = InjenicoTSMPlugin.buttonstate ? "Invoice ON" : "Invoice OFF";
+                operations.UpdatePaymentScreenButtonState(InjenicoTSMPlugin.buttonid, caption,
                     InjenicoTSMPlugin.buttonstate);
             });
             PluginContext.Log.Info("Plugin initialized.");
