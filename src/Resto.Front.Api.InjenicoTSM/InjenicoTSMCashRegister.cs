@@ -389,7 +389,7 @@ namespace InjenicoTSM
                     ListModeSale(chequeTaskInternal, stInvoiceInfo, TicketType);
                 }
                 //Skidka Function  
-                GMP.DiscorInpress(chequeTask);
+                GMP.DiscountOrIncrease(chequeTask);
                 PluginContext.Log.InfoFormat($"Device: '{DeviceName} ({deviceId})'. Cheque printed.");
 
                 if (chequeTask.CardPayments.Count > 0)
@@ -650,7 +650,7 @@ namespace InjenicoTSM
                     stInvoiceInfo.amount = 0;
 
 
-                    stInvoiceInfo.currency = GMP.m_comboBoxCurrency.First().Key;
+                    stInvoiceInfo.currency = GMP.currencies.First().Key;
 
                     stInvoiceInfo.no = new byte[25];
                     InjenicoTSM.Internal.GMPRus.ConvertAscToBcdArray(invoiceRows[0].Split(':')[1],

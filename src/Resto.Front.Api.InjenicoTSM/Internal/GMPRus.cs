@@ -16,7 +16,7 @@ namespace InjenicoTSM.Internal
     {
         public List<PublicClass.ST_DEPARTMENT> stDepartments = new List<PublicClass.ST_DEPARTMENT>();
         public bool GetDepartmentsOK;
-        public Dictionary<int, string> m_comboBoxCurrency = new Dictionary<int, string>();
+        public Dictionary<int, string> currencies = new Dictionary<int, string>();
         private List<(int Id, string Name, int Type)> applications = new List<(int Id, string Name, int Type)>();
         private int selectedApplication;
 
@@ -30,7 +30,7 @@ namespace InjenicoTSM.Internal
             stDepartments = Table(GmpSmartDLL.GetDepartments(out answer), answer, 3)
                 .Select(f => new PublicClass.ST_DEPARTMENT { Index = int.Parse(f[0]), taxRate = int.Parse(f[2]) }).ToList();
             GetDepartmentsOK = stDepartments.Count > 0;
-            m_comboBoxCurrency = Table(GmpSmartDLL.GetCurrencies(out answer), answer, 2).ToDictionary(f => int.Parse(f[0]), f => f[1]);
+            currencies = Table(GmpSmartDLL.GetCurrencies(out answer), answer, 2).ToDictionary(f => int.Parse(f[0]), f => f[1]);
             applications = Table(GmpSmartDLL.GetPaymentApplications(out answer), answer, 3)
                 .Select(f => (int.Parse(f[0]), f[1], int.Parse(f[2]))).ToList();
         }
@@ -54,7 +54,7 @@ namespace InjenicoTSM.Internal
             return code;
         }
 
-        public void DiscorInpress(ChequeTask chequeTask)
+        public void DiscountOrIncrease(ChequeTask chequeTask)
         {
             byte[][] answer;
             if (chequeTask.DiscountSum > 0)
